@@ -53,7 +53,7 @@ public static class OperationRecovery
             if (destination)
                 try
                 {
-                    using var stream = NativeFile.Open(last.Destination, write: false);
+                    using var stream = NativeFile.Open(last.Destination, modify: false);
                     // Destination counts as valid only when its hash matches the journal; an
                     // unreadable file leaves valid false and keeps the error text as detail.
                     valid = await NativeFile.Hash(stream, cancellationToken) == last.Hash;

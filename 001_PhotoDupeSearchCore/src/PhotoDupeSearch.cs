@@ -41,7 +41,7 @@ public sealed class JsonOperationJournal(string path):IOperationJournal{
 // OperationPlanner.cs
 public static class OperationPlanner
 {
-    private static bool Overlap(string a, string b)
+    public static bool Overlap(string a, string b)
     {
         a = Path.TrimEndingDirectorySeparator(Path.GetFullPath(a));
         b = Path.TrimEndingDirectorySeparator(Path.GetFullPath(b));
