@@ -12,7 +12,6 @@ public sealed partial class DuplicateScanner
   // Only a file whose length another file shares can have a duplicate, so no other file is read.
   var lengths=files.GroupBy(f=>f.Length).Where(g=>g.Count()>1).Select(g=>g.Key).ToHashSet();
   var candidates=Enumerable.Range(0,files.Length).Where(i=>lengths.Contains(files[i].Length)).ToArray();
-  var hashed=new List<FileEntry>();
   for(int n=0;n<candidates.Length;n++)
   {
    var entry=files[candidates[n]];
@@ -21,15 +20,16 @@ public sealed partial class DuplicateScanner
     // The file must still be the one enumerated, so a file changed in between is not grouped.
     using var stream=NativeFile.Open(entry.Path);NativeFile.Validate(stream,entry);
     var hash=await NativeFile.Hash(stream,ct,streaming==null?null:fraction=>streaming(entry.Path,fraction));
-    files[candidates[n]]=entry with{Hash=hash};hashed.Add(files[candidates[n]]);
+    files[candidates[n]]=entry with{Hash=hash};
    }catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException||ex is Win32Exception){issues.Add(entry.Path+": "+ex.Message);}
    advancement?.Invoke(entry.Path,n+1,candidates.Length);
   }
-  // Files of equal length and hash join the first group whose first file the criteria match
-  // them with, or start a group of their own.
+  // Enumeration leaves the hash empty, so only the files hashed above are grouped. Files of equal
+  // length and hash join the first group whose first file the criteria match them with, or start
+  // a group of their own.
   var criteria=options.Criteria??new ScanCriteria();
   var groups=new List<List<FileEntry>>();
-  foreach(var same in hashed.GroupBy(f=>(f.Length,f.Hash)))
+  foreach(var same in files.Where(f=>f.Hash!="").GroupBy(f=>(f.Length,f.Hash)))
   {
    var local=new List<List<FileEntry>>();
    foreach(var file in same){var group=local.FirstOrDefault(g=>criteria.Matches(g[0],file));if(group==null)local.Add([file]);else group.Add(file);}
