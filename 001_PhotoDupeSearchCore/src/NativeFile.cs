@@ -69,8 +69,8 @@ internal static class NativeFile
  public static void RenameByHandle(FileStream f,string destination,SafeFileHandle? directory=null)
  {
   // With a directory handle the new name is relative to that folder and must be a bare file name;
-  // without one a full path is required.
-  byte[] name=System.Text.Encoding.Unicode.GetBytes(directory==null?Path.GetFullPath(destination):Path.GetFileName(destination));
+  // without one a full native object path (\??\C:\... or \??\UNC\...) is required.
+  byte[] name=System.Text.Encoding.Unicode.GetBytes(directory==null?@"\??\"+ExtendedPath(destination)[4..]:Path.GetFileName(destination));
   // FILE_RENAME_INFORMATION layout: ReplaceIfExists, then RootDirectory at pointer alignment, then
   // a 4-byte name length, then the name. On 64-bit that is 0, 8, 16, 20; on 32-bit 0, 4, 8, 12.
   int offset=IntPtr.Size==8?20:12,size=offset+name.Length;IntPtr buffer=Marshal.AllocHGlobal(size);

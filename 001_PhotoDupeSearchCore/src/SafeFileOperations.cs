@@ -224,7 +224,7 @@ public sealed class SafeFileOperations
                     // next item is tried.
                     result.Add(new OperationReceipt(p, state, x.ToString())); if (x is OperationCanceledException) break; continue;
                 }
-                finally { temporary = null; }
+                finally { if (temporary is not null) File.Delete(temporary); }
             }
         }
         finally { Gate.Release(); }
