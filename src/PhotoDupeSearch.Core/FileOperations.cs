@@ -126,7 +126,7 @@ static class WindowsRecycleBin {
         /// expected identity; any other case, or an exception, returns E_ABORT.
         /// </summary>
         public int PreDeleteItem(uint flags,nint item){
-            try{if((flags&0x80u)==0)return unchecked((int)0x80004004);using var source=NativeFile.Open(path,false);return NativeFile.Stat(source).Item1==identity?0:unchecked((int)0x80004004);}
+            try{if((flags&0x80u)==0)return unchecked((int)0x80004004);using var source=NativeFile.Open(path,false);return NativeFile.Stat(source).Id==identity?0:unchecked((int)0x80004004);}
             catch{return unchecked((int)0x80004004);}
         }
         public int PostDeleteItem(uint flags,nint item,int result,nint created){

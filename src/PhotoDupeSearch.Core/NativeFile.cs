@@ -29,7 +29,7 @@ internal static class NativeFile
  { var h=CreateFile(ExtendedPath(path),0x80000000,3,IntPtr.Zero,3,0x02000000|0x00200000,IntPtr.Zero); if(h.IsInvalid){h.Dispose();throw new Win32Exception(Marshal.GetLastWin32Error(),path);}
    // A handle to a reparse point is refused here, since anything done through it would act on a
    // link.
-   if(!GetFileInformationByHandle(h,out var i)||(i.Attributes&0x400)!=0){h.Dispose();throw new IOException("Niedostępny katalog lub punkt ponownej analizy: "+path);} return h; }
+   if(!GetFileInformationByHandle(h,out var i)||(i.Attributes&(uint)FileAttributes.ReparsePoint)!=0){h.Dispose();throw new IOException("Niedostępny katalog lub punkt ponownej analizy: "+path);} return h; }
  /// <summary>
  /// Opening as the reparse point itself avoids following a link. Sharing only read blocks writers
  /// while the handle lives, so later Stat and Validate results stay consistent. DELETE access is
@@ -121,5 +121,5 @@ internal static class NativeFile
  /// not acted on.
  /// </summary>
  public static void Validate(FileStream f,FileEntry e){var st=Stat(f);if(st.Id!=e.Identity||st.Length!=e.Length||st.Write!=e.LastWriteUtc)throw new IOException("Plik zmienił się od skanowania: "+e.Path);
-  if((st.Attributes&0x400)!=0)throw new IOException("Punkt ponownej analizy: "+e.Path);}
+  if((st.Attributes&(uint)FileAttributes.ReparsePoint)!=0)throw new IOException("Punkt ponownej analizy: "+e.Path);}
 }
