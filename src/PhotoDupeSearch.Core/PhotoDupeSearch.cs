@@ -12,12 +12,9 @@ using System.Text.Json.Serialization;
 using Microsoft.Win32.SafeHandles;
 
 namespace PhotoDupeSearch.Core;
-// OperationPlan.cs
 public sealed record OperationPlan(IReadOnlyList<PlannedOperation> Items, IReadOnlyList<string> Warnings);
-// OperationEvent.cs
 public sealed record OperationEvent(Guid OperationId,string State,string Source,string? Destination,string? Hash,DateTime TimestampUtc,string? Error=null,PlannedOperation? Plan=null);
 public sealed record OperationReceipt(PlannedOperation Operation,string State,string? Error=null);
-// JsonOperationJournal.cs
 public sealed class JsonOperationJournal(string path):IOperationJournal{
  /// <summary>
  /// Appends are serialised so that lines from parallel callers never interleave inside a single
@@ -38,7 +35,6 @@ public sealed class JsonOperationJournal(string path):IOperationJournal{
    await f.WriteAsync(body,cancellationToken); f.Flush(true);
   }finally{gate.Release();}
 }}
-// OperationPlanner.cs
 public static class OperationPlanner
 {
     public static bool Overlap(string a, string b)
@@ -130,7 +126,6 @@ public static class OperationPlanner
         return new(ops, warns);
     }
 }
-// AlternateStreams.cs
 static class AlternateStreams
 {
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
